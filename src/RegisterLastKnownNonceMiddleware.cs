@@ -1,0 +1,26 @@
+/*
+ * Copies each request's nonce into the shared LastKnownNonce before passing the request on, so
+ * code outside the request, such as the documentation index stream, can read it.
+ */
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
+
+namespace Lantenix.Common.AspNetCore;
+
+public class RegisterLastKnownNonceMiddleware
+{
+    private readonly RequestDelegate _next;
+    private readonly LastKnownNonce _lastKnownNonce;
+
+    public RegisterLastKnownNonceMiddleware(RequestDelegate next, LastKnownNonce lastKnownNonce)
+    {
+        _next = next;
+        _lastKnownNonce = lastKnownNonce;
+    }
+
+    public async Task Invoke(HttpContext context, CspNonce nonce)
+    {
+        _lastKnownNonce.LastKnown = nonce;
+        await _next(context);
+    }
+}
