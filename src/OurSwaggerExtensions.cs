@@ -86,13 +86,11 @@ public static class OurSwaggerExtensions
         };
     }
 
-    public static IServiceCollection AddSwagger(
+    public static IServiceCollection AddOurSwagger(
         this IServiceCollection services,
-        Func<SwaggerOptions, SwaggerOptions> options)
+        SwaggerOptions settings)
     {
-        // The caller's configurator is applied to the empty defaults, and the result is registered
-        // as a singleton.
-        var settings = options(SwaggerOptions.Empty);
+        // The settings are registered as a singleton.
         services.AddSingleton(settings);
 
         return services
