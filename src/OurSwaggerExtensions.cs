@@ -12,6 +12,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc.ApiExplorer;
 using Microsoft.AspNetCore.Mvc.Versioning;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Lantenix.Common.ExtensionMethods;
 using Swashbuckle.AspNetCore.SwaggerGen;
 using Swashbuckle.AspNetCore.SwaggerUI;
@@ -90,8 +91,10 @@ public static class OurSwaggerExtensions
         this IServiceCollection services,
         SwaggerOptions settings)
     {
-        // The settings are registered as a singleton.
-        services.AddSingleton(settings);
+        // The settings are registered as a singleton, which ConfigureSwaggerOptions reads to add
+        // one document per API version.
+        services.AddSingleton(settings)
+            .AddTransient<IConfigureOptions<SwaggerGenOptions>, ConfigureSwaggerOptions>();
 
         return services
             .AddSwaggerGen(genOptions =>

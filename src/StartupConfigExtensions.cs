@@ -266,6 +266,7 @@ public static class StartupConfigExtensions
                 retrievedOptions.Value.RecommendedSecurityOptions.ConfigureHsts(optionsLambda);
             })
             .AddScoped<CspNonce>()
+            .AddSingleton<LastKnownNonce>()
             .AddCsp(optionsLambda =>
             {
                 // Baseline policy: plugins and framing by other sites are disallowed, and every
