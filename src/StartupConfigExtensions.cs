@@ -287,19 +287,19 @@ public static class StartupConfigExtensions
                 };
                 var adjustedForOurPreferences = OurSwaggerExtensions.AddSwagger(baseCspRestrictions);
                 // Each trusted location produces a copy of the running policy in which the listed
-                // directives are set to optionsLambda's directive with that one location allowed.
+                // directives also allow that location, beside the baseline and earlier locations.
                 // With no trusted locations, the Swagger-adjusted policy passes through unchanged.
                 var modifiedWithTrustedLocations = retrievedOptions.Value.TrustedLocations.Aggregate(
                     adjustedForOurPreferences,
                     (current, trustedLocation) => current with
                     {
-                        Objects = optionsLambda.Objects.Allow(trustedLocation),
-                        Connects = optionsLambda.Connects.Allow(trustedLocation),
-                        Fonts = optionsLambda.Fonts.Allow(trustedLocation),
-                        Images = optionsLambda.Images.Allow(trustedLocation),
-                        Manifests = optionsLambda.Manifests.Allow(trustedLocation),
-                        Scripts = optionsLambda.Scripts.Allow(trustedLocation),
-                        Styles = optionsLambda.Styles.Allow(trustedLocation)
+                        Objects = current.Objects.Allow(trustedLocation),
+                        Connects = current.Connects.Allow(trustedLocation),
+                        Fonts = current.Fonts.Allow(trustedLocation),
+                        Images = current.Images.Allow(trustedLocation),
+                        Manifests = current.Manifests.Allow(trustedLocation),
+                        Scripts = current.Scripts.Allow(trustedLocation),
+                        Styles = current.Styles.Allow(trustedLocation)
                     }
                 );
                 // The caller's hook receives the finished policy and returns the one that is
