@@ -9,9 +9,12 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddForRecommendedOrder(options => options
     .UseCallingAssemblyAsApplicationName()
     .WithTrustedLocations(builder.Configuration["TrustedLocation"]!)
-    .WithControllersOnlyUseJson(builder.Configuration.GetValue<bool>("ControllersOnlyUseJson")));
+    .WithControllersOnlyUseJson(builder.Configuration.GetValue<bool>("ControllersOnlyUseJson"))
+    .WithAutorizationOptions(authorization => authorization
+        .WithAuthority(builder.Configuration["Authority"]!)
+        .WithClientSecret(builder.Configuration["ClientSecret"]!)));
 
 var app = builder.Build();
-app.UseRecommendedOrder();
+app.UseRecommendedOrder(options => options with { UseAuthorization = true, MinimumSameSite = SameSite.UsesOAuth });
 app.MapControllers();
 app.Run();

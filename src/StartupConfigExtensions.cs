@@ -39,6 +39,8 @@ using Newtonsoft.Json.Converters;
 using Lantenix.Common.AspNetCore.Authorization;
 using Lantenix.Common.AspNetCore.Csp;
 using Lantenix.Common.ExtensionMethods;
+using Lantenix.Common.Logging;
+using Lantenix.Common.Utilities;
 using Swashbuckle.AspNetCore.SwaggerGen;
 
 namespace Lantenix.Common.AspNetCore;
@@ -145,6 +147,12 @@ public static class StartupConfigExtensions
                         client.Scope = "IdentityServerApi";
                     }
                 );
+            // What ApplicationRolesTransformation and the token management need, unless the
+            // caller registered its own.
+            services.AddLazyCache().AddDistributedMemoryCache();
+            services.TryAddSingleton<ILog, Log>();
+            services.TryAddSingleton<ISerializeToHumanReadable, HumanReadableJsonSerializer>();
+            services.TryAddSingleton<ITimeProvider, SystemTimeProvider>();
             services
                 .AddSingleton<JwtSecurityTokenHandler>()
                 .AddHttpClient<IdSrvClient>(

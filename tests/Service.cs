@@ -4,6 +4,7 @@
  * caller's own options, UseRecommendedOrder and MapControllers. Also holds the test controller.
  */
 using System.Collections.Immutable;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -70,4 +71,8 @@ public class ThingsController : ControllerBase
 
   [HttpPost]
   public Thing Post(Thing thing) => thing;
+
+  [Authorize(Roles = "write")]
+  [HttpGet("roles")]
+  public IEnumerable<string> Roles() => User.FindAll("role").Select(claim => claim.Value);
 }

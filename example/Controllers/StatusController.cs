@@ -1,8 +1,10 @@
 /*
  * One versioned controller: its GET answers a record with an enum and a type whose method names
- * the API document lists as a string enum.
+ * the API document lists as a string enum; applicationroles lets in only users whose user roles
+ * give the application role write, and answers their application roles.
  */
 using Lantenix.Common.AspNetCore;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
 namespace Example.Controllers;
@@ -36,4 +38,8 @@ public class StatusController : ControllerBase
 
   [HttpPost]
   public Status Post(Status status) => status;
+
+  [Authorize(Roles = "write")]
+  [HttpGet("applicationroles")]
+  public IEnumerable<string> ApplicationRoles() => User.FindAll("role").Select(claim => claim.Value);
 }
