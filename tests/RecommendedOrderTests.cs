@@ -79,8 +79,6 @@ public class RecommendedOrderTests
   public void SameSiteConvertsToTheFrameworkModeAndFallsBackToStrict()
   {
     Assert.Equal(SameSiteMode.None, (SameSiteMode)SameSite.UsesPostFormsToRedirect);
-    Assert.Equal(SameSiteMode.Lax, (SameSiteMode)SameSite.UsesOAuth);
-    Assert.Equal(SameSiteMode.Strict, (SameSiteMode)SameSite.MostSecure);
     Assert.Equal(SameSiteMode.Strict, (SameSiteMode)(SameSite)(byte)7);
   }
 

@@ -48,18 +48,12 @@ string IssueAccessToken(string scope)
   return token;
 }
 
-app.MapGet("/.well-known/openid-configuration", (HttpRequest request) => Results.Json(new Dictionary<string, object>
+app.MapGet("/.well-known/openid-configuration", (HttpRequest request) => Results.Json(new Dictionary<string, string>
 {
   ["issuer"] = Issuer(request),
   ["authorization_endpoint"] = Issuer(request) + "/connect/authorize",
   ["token_endpoint"] = Issuer(request) + "/connect/token",
-  ["jwks_uri"] = Issuer(request) + "/.well-known/jwks",
-  ["response_types_supported"] = new[] {"code"},
-  ["response_modes_supported"] = new[] {"query", "form_post"},
-  ["grant_types_supported"] = new[] {"authorization_code", "client_credentials"},
-  ["subject_types_supported"] = new[] {"public"},
-  ["id_token_signing_alg_values_supported"] = new[] {SecurityAlgorithms.RsaSha256},
-  ["code_challenge_methods_supported"] = new[] {"S256"}
+  ["jwks_uri"] = Issuer(request) + "/.well-known/jwks"
 }));
 
 app.MapGet("/.well-known/jwks", () =>
