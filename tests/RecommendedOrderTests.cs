@@ -9,7 +9,11 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Lantenix.Common.AspNetCore.Csp;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Lantenix.Common.AspNetCore.Tests;
@@ -114,6 +118,16 @@ public class RecommendedOrderTests
     Assert.Contains("'nonce-", Directive(csp, "default-src"));
     Assert.Contains("'nonce-", Directive(csp, "script-src"));
     Assert.DoesNotContain("'nonce-", Directive(csp, "style-src"));
+
+    // UseCsp(false) adds no nonce, whatever AddNonce says.
+    var builder = WebApplication.CreateBuilder();
+    builder.WebHost.UseTestServer();
+    builder.Services.AddScoped<CspNonce>().AddCsp(options => options);
+    await using var withoutNonce = builder.Build();
+    withoutNonce.UseCsp(false);
+    withoutNonce.MapGet("/", () => "");
+    await withoutNonce.StartAsync();
+    Assert.DoesNotContain("'nonce-", Csp(await withoutNonce.Client().GetAsync("/")));
   }
 
   [Fact]

@@ -21,6 +21,6 @@ public static class CspExtensions
     public static IApplicationBuilder UseCsp(this IApplicationBuilder app, bool addNonce)
     {
         return app
-            .UseMiddleware<CspMiddleWare>();
+            .UseMiddleware<CspMiddleWare>(addNonce);
     }
 }

@@ -1,6 +1,7 @@
 /*
  * Builds the Content-Security-Policy header for each request from the registered options: it adds
- * the request's nonce to the directives chosen by AddNonce, then applies the per-request callback.
+ * the request's nonce to the directives chosen by AddNonce (none when UseCsp was told not to add
+ * nonces), then applies the per-request callback.
  */
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
@@ -10,10 +11,12 @@ namespace Lantenix.Common.AspNetCore.Csp;
 public class CspMiddleWare
 {
     private readonly RequestDelegate _next;
+    private readonly bool _addNonce;
 
-    public CspMiddleWare(RequestDelegate next)
+    public CspMiddleWare(RequestDelegate next, bool addNonce)
     {
         _next = next;
+        _addNonce = addNonce;
     }
 
     public Task Invoke(HttpContext context, CspNonce nonce, CspOptions options)
@@ -21,19 +24,20 @@ public class CspMiddleWare
         // Record with-expressions yield copies, so the shared singleton options stay unchanged
         // between requests.
         var policy = options;
-        if (options.AddNonce.HasFlag(AddNonceType.Default))
+        var addNonce = _addNonce ? options.AddNonce : AddNonceType.None;
+        if (addNonce.HasFlag(AddNonceType.Default))
             policy = policy with
             {
                 Defaults = policy.Defaults.Allow($"'nonce-{nonce.Value}'").BeStrictDynamic()
             };
 
-        if (options.AddNonce.HasFlag(AddNonceType.Styles))
+        if (addNonce.HasFlag(AddNonceType.Styles))
             policy = policy with
             {
                 Styles = policy.Styles.Allow($"'nonce-{nonce.Value}'")
             };
 
-        if (options.AddNonce.HasFlag(AddNonceType.Scripts))
+        if (addNonce.HasFlag(AddNonceType.Scripts))
             policy = policy with
             {
                 Scripts = policy.Scripts.Allow($"'nonce-{nonce.Value}'").BeStrictDynamic()
