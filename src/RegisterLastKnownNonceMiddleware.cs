@@ -1,6 +1,7 @@
 /*
- * Copies each request's nonce into the shared LastKnownNonce before passing the request on, so
- * code outside the request, such as the documentation index stream, can read it.
+ * Copies each request's nonce into LastKnownNonce, for this request's flow, before passing the
+ * request on, so code that is not handed the request, such as the documentation index stream, can
+ * read it.
  */
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;

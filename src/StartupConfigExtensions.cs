@@ -384,11 +384,19 @@ public record UseRecommendedOrderOptions(
 }
 
 /// <summary>
-/// Holds a CspNonce that can be replaced and starts as a fresh instance.
+/// Holds a CspNonce that can be replaced and starts as a fresh instance. A value set during a
+/// request is seen only by that request's own flow, so concurrent requests keep their own nonce.
 /// </summary>
 public class LastKnownNonce
 {
-    public CspNonce LastKnown { get; set; } = new();
+    private readonly CspNonce _initial = new();
+    private readonly AsyncLocal<CspNonce?> _lastKnown = new();
+
+    public CspNonce LastKnown
+    {
+        get => _lastKnown.Value ?? _initial;
+        set => _lastKnown.Value = value;
+    }
 }
 
 public class ConfigureSwaggerOptions : IConfigureOptions<SwaggerGenOptions>
