@@ -6,6 +6,7 @@
  */
 using System.IdentityModel.Tokens.Jwt;
 using Microsoft.IdentityModel.Tokens;
+using Lantenix.Common.ExtensionMethods;
 using Lantenix.Common.Logging;
 
 namespace Lantenix.Common.AspNetCore.Authorization;
@@ -36,7 +37,7 @@ public class IdSrvClient
     var result = await _jwtSecurityTokenHandler.ValidateTokenAsync(content, _tokenValidationParameters);
     if (!result.IsValid)
     {
-      _log.This(() => $"Token validation failed, {result.Exception}");
+      _log.This(() => $"Token validation failed, {result.Exception}").Warning().Ignore();
     }
 
     // Each scope claim is one application role, and duplicates are not removed here.
