@@ -11,7 +11,6 @@ using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Encodings.Web;
-using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 
@@ -62,7 +61,7 @@ app.MapGet("/.well-known/jwks", () =>
   return Results.Json(new {keys = new[] {new {kty = jwk.Kty, use = "sig", alg = SecurityAlgorithms.RsaSha256, kid = jwk.Kid, n = jwk.N, e = jwk.E}}});
 });
 
-// Signs in the configured user at once and hands code and state back in the response mode asked.
+// Signs in the configured user at once and posts code and state back to the redirect URI.
 app.MapGet("/connect/authorize", (HttpRequest request) =>
 {
   var query = request.Query;
@@ -74,9 +73,6 @@ app.MapGet("/connect/authorize", (HttpRequest request) =>
   var code = NewHandle();
   codes[code] = (challenge, query["nonce"], redirectUri);
   var answer = new Dictionary<string, string?> {["code"] = code, ["state"] = query["state"]};
-  if (query["response_mode"] != "form_post")
-    return Results.Redirect(QueryHelpers.AddQueryString(redirectUri, answer));
-
   var html = HtmlEncoder.Default;
   var inputs = string.Concat(answer.Where(field => field.Value != null).Select(field =>
     $"<input type=\"hidden\" name=\"{field.Key}\" value=\"{html.Encode(field.Value!)}\"/>"));
