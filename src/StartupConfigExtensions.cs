@@ -13,6 +13,7 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
+using System.Security.Claims;
 using Duende.AccessTokenManagement;
 using Duende.AccessTokenManagement.OpenIdConnect;
 using Microsoft.AspNetCore.Authentication;
@@ -197,21 +198,21 @@ public static class StartupConfigExtensions
                 .AddSingleton<IClaimsTransformation, ApplicationRolesTransformation>()
                 .AddAuthentication(options =>
                 {
-                    options.DefaultScheme = "Lantenix";
-                    options.DefaultChallengeScheme = "Lantenix-oidc";
+                    options.DefaultScheme = LantenixAuthorizationOptions.AuthenticationScheme;
+                    options.DefaultChallengeScheme = LantenixAuthorizationOptions.ChallengeScheme;
                     retrievedOptions.Value.AuthorizationOptions.CustomAuthenticationOptions(
                         options
                     );
                 })
                 .AddCookie(
-                    "Lantenix",
+                    LantenixAuthorizationOptions.AuthenticationScheme,
                     options =>
                         retrievedOptions.Value.AuthorizationOptions.CustomCookieAuthenticationOptions(
                             options
                         )
                 )
                 .AddOpenIdConnect(
-                    "Lantenix-oidc",
+                    LantenixAuthorizationOptions.ChallengeScheme,
                     options =>
                     {
                         // Adds one trailing slash back onto the trimmed authority.
@@ -231,7 +232,7 @@ public static class StartupConfigExtensions
                         options.TokenValidationParameters = new TokenValidationParameters
                         {
                             NameClaimType = "sub",
-                            RoleClaimType = "http://schemas.microsoft.com/ws/2008/06/identity/claims/role"
+                            RoleClaimType = ClaimTypes.Role
                         };
                         // Runs last, so any setting above can be overridden.
                         retrievedOptions

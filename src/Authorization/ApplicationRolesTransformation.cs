@@ -44,7 +44,7 @@ public class ApplicationRolesTransformation : IClaimsTransformation
     }
 
     var rolesInPrinciple =
-      principal.FindAll("http://schemas.microsoft.com/ws/2008/06/identity/claims/role")
+      principal.FindAll(ClaimTypes.Role)
         .Select(claim => claim.Value)
         .ToArray();
     if (!rolesInPrinciple.Any())
@@ -93,7 +93,7 @@ public class ApplicationRolesTransformation : IClaimsTransformation
     // claims. The stamp holds the current time in sortable format.
     var claims = applicationRoles.Select(applicationRole => new Claim("role", applicationRole))
       .Append(new(StampClaimType, _timeProvider.Get().ToString("s"))).ToArray();
-    principal.AddIdentity(new(claims, "Lantenix", "sub", "role"));
+    principal.AddIdentity(new(claims, LantenixAuthorizationOptions.AuthenticationScheme, "sub", "role"));
     return principal;
   }
 }
