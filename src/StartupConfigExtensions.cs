@@ -34,6 +34,7 @@ using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Protocols;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 using Microsoft.IdentityModel.Tokens;
+using Microsoft.OpenApi.Any;
 using Microsoft.OpenApi.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
@@ -94,10 +95,10 @@ public static class StartupConfigExtensions
                 if (retrievedOptions.Value.ControllersOnlyUseJson)
                 {
                     options.Filters.Add(
-                        new ConsumesAttribute("application/json", Array.Empty<string>())
+                        new ConsumesAttribute("application/json")
                     );
                     options.Filters.Add(
-                        new ProducesAttribute("application/json", Array.Empty<string>())
+                        new ProducesAttribute("application/json")
                     );
                 }
 
@@ -346,7 +347,7 @@ public static class StartupConfigExtensions
             {
                 Secure = CookieSecurePolicy.Always,
                 HttpOnly = HttpOnlyPolicy.Always,
-                MinimumSameSitePolicy = (Microsoft.AspNetCore.Http.SameSiteMode)retrieveOptions.Value.MinimumSameSite,
+                MinimumSameSitePolicy = retrieveOptions.Value.MinimumSameSite,
             })
             .UseRouting()
             .AddReferrerPolicy(ReferrerPolicy.StrictOriginWhenCrossOrigin)
@@ -431,7 +432,7 @@ public class ConfigureSwaggerOptions : IConfigureOptions<SwaggerGenOptions>
 }
 
 public class AddVersionToActionsWithoutVersionAttributeConvention
-    : Microsoft.AspNetCore.Mvc.Versioning.Conventions.IControllerConvention
+    : IControllerConvention
 {
     /// <summary>
     /// Returns false and leaves the controller alone when the controller itself carries an
@@ -440,7 +441,7 @@ public class AddVersionToActionsWithoutVersionAttributeConvention
     /// Post, where Post is marked version 2, leaves Post at version 2 and gives Get version 1.
     /// </summary>
     public bool Apply(
-        Microsoft.AspNetCore.Mvc.Versioning.Conventions.IControllerConventionBuilder controller,
+        IControllerConventionBuilder controller,
         ControllerModel controllerModel
     )
     {
@@ -479,7 +480,7 @@ public class ExportMethodNamesAsEnum : ISchemaFilter
                 .Type.GetMethods()
                 .Select(methodInfo => methodInfo.Name)
                 .Distinct()
-                .Select(name => new global::Microsoft.OpenApi.Any.OpenApiString(name))
+                .Select(name => new OpenApiString(name))
                 .ForEach(schema.Enum.Add);
         }
     }
