@@ -63,9 +63,9 @@ public struct SameSite
     /// <summary>
     /// Stores the byte unchanged, with no range check.
     /// </summary>
-    private SameSite(byte day)
+    private SameSite(byte value)
     {
-        _value = day;
+        _value = value;
     }
 
     /// <summary>

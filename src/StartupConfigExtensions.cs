@@ -257,8 +257,8 @@ public static class StartupConfigExtensions
                 // leaves those uncompressed.
                 compressionOptions.EnableForHttps = true;
             })
-            .AddCors(optionsLambda =>
-                optionsLambda.AddDefaultPolicy(builder =>
+            .AddCors(corsOptions =>
+                corsOptions.AddDefaultPolicy(builder =>
                 {
                     // The default CORS policy allows only the trusted locations, and the caller's
                     // hook can add methods, headers or credentials.
@@ -266,34 +266,34 @@ public static class StartupConfigExtensions
                     retrievedOptions.Value.RecommendedSecurityOptions.ConfigureCors(builder);
                 })
             )
-            .AddHsts(optionsLambda =>
+            .AddHsts(hstsOptions =>
             {
                 // Defaults are preload, subdomains and 90 days, applied before the caller's hook
                 // so the hook can change them.
-                optionsLambda.Preload = true;
-                optionsLambda.IncludeSubDomains = true;
-                optionsLambda.MaxAge = TimeSpan.FromDays(90);
-                retrievedOptions.Value.RecommendedSecurityOptions.ConfigureHsts(optionsLambda);
+                hstsOptions.Preload = true;
+                hstsOptions.IncludeSubDomains = true;
+                hstsOptions.MaxAge = TimeSpan.FromDays(90);
+                retrievedOptions.Value.RecommendedSecurityOptions.ConfigureHsts(hstsOptions);
             })
             .AddScoped<CspNonce>()
             .AddSingleton<LastKnownNonce>()
-            .AddCsp(optionsLambda =>
+            .AddCsp(cspOptions =>
             {
                 // Baseline policy: plugins and framing by other sites are disallowed, and every
                 // other listed directive is limited to the same origin.
-                var baseCspRestrictions = optionsLambda with
+                var baseCspRestrictions = cspOptions with
                 {
-                    Objects = optionsLambda.Objects.AllowNone(),
-                    FrameAncestors = optionsLambda.FrameAncestors.AllowNone(),
-                    BaseUris = optionsLambda.BaseUris.AllowSelf(),
-                    Defaults = optionsLambda.Defaults.AllowSelf(),
-                    Connects = optionsLambda.Connects.AllowSelf(),
-                    Fonts = optionsLambda.Fonts.AllowSelf(),
-                    Images = optionsLambda.Images.AllowSelf(),
-                    Manifests = optionsLambda.Manifests.AllowSelf(),
-                    Media = optionsLambda.Media.AllowSelf(),
-                    Scripts = optionsLambda.Scripts.AllowSelf(),
-                    Styles = optionsLambda.Styles.AllowSelf()
+                    Objects = cspOptions.Objects.AllowNone(),
+                    FrameAncestors = cspOptions.FrameAncestors.AllowNone(),
+                    BaseUris = cspOptions.BaseUris.AllowSelf(),
+                    Defaults = cspOptions.Defaults.AllowSelf(),
+                    Connects = cspOptions.Connects.AllowSelf(),
+                    Fonts = cspOptions.Fonts.AllowSelf(),
+                    Images = cspOptions.Images.AllowSelf(),
+                    Manifests = cspOptions.Manifests.AllowSelf(),
+                    Media = cspOptions.Media.AllowSelf(),
+                    Scripts = cspOptions.Scripts.AllowSelf(),
+                    Styles = cspOptions.Styles.AllowSelf()
                 };
                 var adjustedForOurPreferences = OurSwaggerExtensions.AddSwagger(baseCspRestrictions);
                 // Each trusted location produces a copy of the running policy in which the listed
