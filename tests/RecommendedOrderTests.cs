@@ -1,5 +1,5 @@
 /*
- * Jobs 1 to 7 through AddForRecommendedOrder and UseRecommendedOrder: JSON controllers, security
+ * A service set up through AddForRecommendedOrder and UseRecommendedOrder: JSON controllers, security
  * headers, HSTS, redirection and cookies, the CSP with its nonce, CORS, compression and the
  * versioned API documents with their UI.
  */
